@@ -842,9 +842,9 @@ public partial class GameManagerWorld : MonoBehaviour {
     player.type = EntityType.Player;
     position = GetRandomSpawnPositionNear(player, position, ship != null);
 
-    // The face (1,0) starts the player looking right; the box is 1 × 1.75 times the prefab
+    // The face (1,0) starts the player looking right; the box is 1.4 × 1.75 times the prefab
     // collider size.
-    InitialiseEntity("player", player, playerPrefab, position, new Vector2(1, 0), new Vector2(1, 1.75f));
+    InitialiseEntity("player", player, playerPrefab, position, new Vector2(1, 0), new Vector2(1.4f, 1.75f));
   }
 
   /// <summary>
@@ -1658,7 +1658,7 @@ public partial class GameManagerWorld : MonoBehaviour {
         onGroundHackTimer = 0;
         GetAnimator(e).SetTrigger("onGround");
         foreach (var goomba in goombas) {
-          if (goomba.type == EntityType.GoombaBadMario) GetAnimator(e).SetTrigger("onGround");
+          if (goomba.type == EntityType.GoombaBadMario) GetAnimator(goomba).SetTrigger("onGround");
         }
       }
     }
@@ -1959,11 +1959,11 @@ public partial class GameManagerWorld : MonoBehaviour {
             bool bounceTile = false;
             bool spawnPing = false;
             switch (ti.type) {
-              case 5:
               case 3:
                 bounceTile = true;
                 break;
               case 4:
+              case 5:
                 bounceTile = true;
                 spawnPing = e == player;
                 break;
@@ -2363,6 +2363,17 @@ public partial class GameManagerWorld : MonoBehaviour {
       if (absolute) tr.rotation = q;
       else tr.localRotation = q;
     }
+  }
+
+  /// <summary>
+  /// The planet projection: x runs clockwise from the top, one tile to one unit of arc, and the
+  /// height is measured from the core's surface. rr turns an object to stand on that point.
+  /// </summary>
+  void TransformWorldToUniverse(Vector2 p, out Vector2 new_p, out float rr) {
+    float da = 2 * Mathf.PI * p.x / world.width;
+    float r = worldRadius + p.y;
+    new_p = new Vector2(r * Mathf.Sin(da), r * Mathf.Cos(da));
+    rr = -da * Mathf.Rad2Deg;
   }
 
   /// <summary>
