@@ -131,8 +131,7 @@ public static class Program {
     mm.m_tracks = Clips("Track1", "Track2", "Track3", "Track4");
 
     GameManagerUniverse gmu = new GameObject("Universe").AddComponent<GameManagerUniverse>();
-    // Planets stand far enough apart that the ship can leave one's range before the next.
-    gmu.m_cellSize = 400.0f;
+    // Thrust outweighs friction, so the ship can gather speed.
     gmu.m_speed = 20.0f;
     gmu.m_friction = 5.0f;
     gmu.m_worldPrefab = With<SpriteRenderer>(Prefab("Planet"));
