@@ -2029,7 +2029,7 @@ public partial class GameManagerWorld : MonoBehaviour {
             e.v.y = bounceTile ? -0.1f : -0.15f;
             e.triggerJump = false;
             e.jumpImpulse = 0;
-            nextPos = r.centroid + new Vector2(0, -0.1f);
+            nextPos = r.centroid - e.collisionOffset + new Vector2(0, -0.1f);
             if (e == player && enteringShip) {
               GetBackInShip();
               return;
