@@ -2056,8 +2056,9 @@ public partial class GameManagerWorld : MonoBehaviour {
               e.triggerJump = false;
               e.onGround = true;
               e.v.y = 0;
-              // The feet snap to the top of the tile (row + 1).
-              nextPos = new Vector2(r.centroid.x, ti.y + 1);
+              // The feet snap to the top of the tile (row + 1) and keep their step along it, so an
+              // entity over a ledge goes on and falls off.
+              nextPos = new Vector2(nextPos.x, ti.y + 1);
               InterruptIdle(e);
               GetAnimator(e).SetTrigger("onGround");
             }

@@ -23,10 +23,19 @@ public static class Program {
   /// Each step: "frames [Left|Right|Fire1|Fire2|Quit ...]" holds those inputs for that many frames,
   /// "NewGame" presses the title screen's New Game button.
   /// </summary>
+  static int frame;
+
   public static void Run(string[] args, TextReader script) {
     Build(args);
     Scene.Load();
-    int frame = 0;
+    frame = 0;
+    Play(script);
+  }
+
+  /// <summary>
+  /// Runs the script's steps on the scene as it stands.
+  /// </summary>
+  public static void Play(TextReader script) {
     string line;
     while (!Application.hasQuit && (line = script.ReadLine()) != null) {
       string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -45,14 +54,14 @@ public static class Program {
         }
         Input.axes.Clear();
       }
-      if (!Application.hasQuit) Print(frame);
+      if (!Application.hasQuit) Print();
     }
   }
 
   /// <summary>
   /// The camera, then each Text that is shown: active, and no CanvasGroup above it at alpha 0.
   /// </summary>
-  static void Print(int frame) {
+  static void Print() {
     Camera camera = Camera.main;
     Console.WriteLine("frame {0} camera {1} size {2:F2}", frame, camera.transform.position, camera.orthographicSize);
     foreach (Text text in texts) {

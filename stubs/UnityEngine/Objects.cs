@@ -129,6 +129,7 @@ namespace UnityEngine {
         ct.parentTransform = copy.transform;
         copy.transform.children.Add(ct);
       }
+      copy.transform.Invalidate();
       Scene.objects.Add(copy);
       return copy;
     }
@@ -165,9 +166,33 @@ namespace UnityEngine {
   public class Transform : Component {
     internal Transform parentTransform;
     internal List<Transform> children = new List<Transform>();
-    public Vector3 localPosition = Vector3.zero;
-    public Quaternion localRotation = Quaternion.identity;
-    public Vector3 localScale = Vector3.one;
+    Vector3 local = Vector3.zero, scale = Vector3.one, worldPosition, worldScale;
+    Quaternion localRot = Quaternion.identity, worldRotation;
+    bool dirty = true;
+
+    // The world pose is cached until this transform or one above it changes.
+    internal void Invalidate() {
+      dirty = true;
+      foreach (Transform child in children) child.Invalidate();
+    }
+
+    void Update() {
+      if (!dirty) return;
+      if (parentTransform == null) {
+        worldPosition = local;
+        worldRotation = localRot;
+        worldScale = scale;
+      } else {
+        worldRotation = parentTransform.rotation * localRot;
+        worldScale = Vector3.Scale(parentTransform.lossyScale, scale);
+        worldPosition = parentTransform.position + parentTransform.rotation * Vector3.Scale(parentTransform.lossyScale, local);
+      }
+      dirty = false;
+    }
+
+    public Vector3 localPosition { get { return local; } set { local = value; Invalidate(); } }
+    public Quaternion localRotation { get { return localRot; } set { localRot = value; Invalidate(); } }
+    public Vector3 localScale { get { return scale; } set { scale = value; Invalidate(); } }
 
     // Setting the parent keeps the world position and rotation.
     public Transform parent {
@@ -175,9 +200,9 @@ namespace UnityEngine {
       set {
         Vector3 p = position;
         Quaternion r = rotation;
-        if (parentTransform != null) parentTransform.children.Remove(this);
+        parentTransform?.children.Remove(this);
         parentTransform = value;
-        if (value != null) value.children.Add(this);
+        value?.children.Add(this);
         position = p;
         rotation = r;
       }
@@ -186,17 +211,34 @@ namespace UnityEngine {
     public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
 
     public Vector3 position {
-      get { return parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition); }
-      set { localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value); }
+      get {
+        Update();
+        return worldPosition;
+      }
+      set {
+        if (parentTransform == null) {
+          localPosition = value;
+        } else {
+          Vector3 s = parentTransform.lossyScale;
+          Vector3 q = Quaternion.Inverse(parentTransform.rotation) * (value - parentTransform.position);
+          localPosition = new Vector3(q.x / s.x, q.y / s.y, q.z / s.z);
+        }
+      }
     }
 
     public Quaternion rotation {
-      get { return parentTransform == null ? localRotation : parentTransform.rotation * localRotation; }
+      get {
+        Update();
+        return worldRotation;
+      }
       set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
     }
 
     public Vector3 lossyScale {
-      get { return parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale); }
+      get {
+        Update();
+        return worldScale;
+      }
     }
 
     public Vector3 up { get { return rotation * Vector3.up; } }
@@ -206,14 +248,6 @@ namespace UnityEngine {
     public Transform GetChild(int index) { return children[index]; }
 
     public void Rotate(float x, float y, float z) { localRotation = localRotation * Quaternion.Euler(x, y, z); }
-
-    Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(lossyScale, p); }
-
-    Vector3 InverseTransformPoint(Vector3 p) {
-      Vector3 s = lossyScale;
-      Vector3 q = Quaternion.Inverse(rotation) * (p - position);
-      return new Vector3(q.x / s.x, q.y / s.y, q.z / s.z);
-    }
   }
 
   // The player loop over the one global scene: the host builds the scene, calls Load once, then

@@ -37,19 +37,24 @@ namespace UnityEngine {
     // Overlaps closer than this count as touching, as the engine's contact skin does.
     const float Skin = 1e-4f;
 
-    // Each active collider on the mask with its centre and half size.
-    static IEnumerable<(BoxCollider2D box, Vector2 centre, Vector2 half)> Boxes(int layerMask) {
+    // The active colliders on the mask whose box meets the area from lo to hi, with centre and half size.
+    static List<(BoxCollider2D box, Vector2 centre, Vector2 half)> Boxes(int layerMask, Vector2 lo, Vector2 hi) {
+      var boxes = new List<(BoxCollider2D, Vector2, Vector2)>();
       foreach (BoxCollider2D box in Scene.colliders) {
         GameObject go = box.gameObject;
-        if ((layerMask & (1 << go.layer)) == 0 || !box.enabled || !go.InScene || !go.activeInHierarchy) continue;
+        if ((layerMask & (1 << go.layer)) == 0 || !box.enabled) continue;
+        Vector2 c = box.transform.position;
         Vector3 scale = box.transform.lossyScale;
-        yield return (box, box.transform.position, new Vector2(box.size.x * Math.Abs(scale.x), box.size.y * Math.Abs(scale.y)) * 0.5f);
+        Vector2 half = new Vector2(box.size.x * Math.Abs(scale.x), box.size.y * Math.Abs(scale.y)) * 0.5f;
+        if (c.x + half.x < lo.x || c.x - half.x > hi.x || c.y + half.y < lo.y || c.y - half.y > hi.y) continue;
+        if (go.InScene && go.activeInHierarchy) boxes.Add((box, c, half));
       }
+      return boxes;
     }
 
     public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask) {
       var hits = new List<Collider2D>();
-      foreach (var b in Boxes(layerMask)) {
+      foreach (var b in Boxes(layerMask, point - size * 0.5f, point + size * 0.5f)) {
         Vector2 d = point - b.centre;
         if (Math.Abs(d.x) < b.half.x + size.x / 2 - Skin && Math.Abs(d.y) < b.half.y + size.y / 2 - Skin) hits.Add(b.box);
       }
@@ -60,7 +65,10 @@ namespace UnityEngine {
     public static RaycastHit2D[] BoxCastAll(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance, int layerMask) {
       var hits = new List<RaycastHit2D>();
       float[] dir = { direction.x, direction.y };
-      foreach (var b in Boxes(layerMask)) {
+      Vector2 end = origin + direction * distance;
+      Vector2 lo = new Vector2(Math.Min(origin.x, end.x), Math.Min(origin.y, end.y)) - size * 0.5f;
+      Vector2 hi = new Vector2(Math.Max(origin.x, end.x), Math.Max(origin.y, end.y)) + size * 0.5f;
+      foreach (var b in Boxes(layerMask, lo, hi)) {
         Vector2 rel = origin - b.centre;
         float[] o = { rel.x, rel.y };
         float[] h = { b.half.x + size.x / 2, b.half.y + size.y / 2 };
