@@ -11,15 +11,31 @@ using Xunit;
 /// </summary>
 static class Host {
   /// <summary>
-  /// Seeds the engine's Random first, so a run is repeatable; returns what the host printed.
+  /// Builds the scene and runs the script, with the engine's Random seeded first so a run is
+  /// repeatable; returns what the host printed.
   /// </summary>
   public static string Play(string script, params string[] args) {
-    UnityEngine.Random.InitState(1);
+    return Play(1, script, args);
+  }
+
+  public static string Play(int seed, string script, params string[] args) {
+    UnityEngine.Random.InitState(seed);
+    return Capture(() => Program.Run(args, new StringReader(script)));
+  }
+
+  /// <summary>
+  /// Runs more steps on the scene as it stands.
+  /// </summary>
+  public static string Continue(string script) {
+    return Capture(() => Program.Play(new StringReader(script)));
+  }
+
+  static string Capture(Action run) {
     TextWriter console = Console.Out;
     StringWriter output = new StringWriter();
     Console.SetOut(output);
     try {
-      Program.Run(args, new StringReader(script));
+      run();
     } finally {
       Console.SetOut(console);
     }
@@ -31,6 +47,10 @@ static class Host {
   /// </summary>
   public static Vector2 Hero() {
     return (Vector2)GameObject.Find("player (world)").transform.position - new Vector2(0, 0.375f);
+  }
+
+  public static GameManagerWorld.Entity HeroEntity() {
+    return GameObject.Find("player (world)").GetComponent<EntityRef>().e;
   }
 
   /// <summary>
