@@ -91,8 +91,8 @@ public static class Program {
     manager.AddComponent<SoundManager>().m_clips = Clips(Enum.GetNames(typeof(SoundManager.Sound)));
 
     gm.playerPrefab = Sprites(Prefab("Player"), 1).transform;
+    // Child 0 is the squashed goomba, child 1 its body, the others its decorations.
     gm.goombaPrefab = Sprites(Prefab("Goomba"), 17).transform;
-    gm.goombaPrefab.GetChild(0).gameObject.name = "Squashed";
     gm.goombaPrefab.GetChild(1).gameObject.AddComponent<Animator>();
     gm.mushroomPrefab = Sprites(Prefab("Mushroom"), 1).transform;
     gm.coinPrefab = Sprites(Prefab("Coin"), 1).transform;
@@ -187,10 +187,10 @@ public static class Program {
   }
 
   /// <summary>
-  /// count sprite children; the first has the animator.
+  /// count sprite children; the first has an animator.
   /// </summary>
   static GameObject Sprites(GameObject go, int count) {
-    for (int i = 0; i < count; i++) With<SpriteRenderer>(Child(go, i == 1 ? "Body" : "Sprite" + i));
+    for (int i = 0; i < count; i++) With<SpriteRenderer>(Child(go, "Sprite" + i));
     go.transform.GetChild(0).gameObject.AddComponent<Animator>();
     return go;
   }

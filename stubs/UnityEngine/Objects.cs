@@ -116,7 +116,7 @@ namespace UnityEngine {
       foreach (Component c in components) {
         Component cc = (Component)c.Copy();
         cc.gameObject = copy;
-        if (cc is MonoBehaviour mb) mb.ResetMessages();
+        if (cc is MonoBehaviour mb) mb.awoken = mb.started = false;
         copy.components.Add(cc);
         Scene.Register(cc);
         map[c] = cc;
@@ -154,8 +154,6 @@ namespace UnityEngine {
 
   public class MonoBehaviour : Behaviour {
     internal bool awoken, started;
-
-    internal void ResetMessages() { awoken = started = false; }
 
     // Runs the routine to its first yield at once; it resumes after each later Update.
     public void StartCoroutine(IEnumerator routine) {
