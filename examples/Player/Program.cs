@@ -14,16 +14,11 @@ using Object = UnityEngine.Object;
 
 public static class Program {
   static readonly List<Text> texts = new List<Text>();
+  static int frame;
 
   public static void Main(string[] args) {
     Run(args, Console.In);
   }
-
-  /// <summary>
-  /// Each step: "frames [Left|Right|Fire1|Fire2|Quit ...]" holds those inputs for that many frames,
-  /// "NewGame" presses the title screen's New Game button.
-  /// </summary>
-  static int frame;
 
   public static void Run(string[] args, TextReader script) {
     Build(args);
@@ -33,7 +28,9 @@ public static class Program {
   }
 
   /// <summary>
-  /// Runs the script's steps on the scene as it stands.
+  /// Runs the script's steps on the scene as it stands. Each step: "frames [Left|Right|Fire1|Fire2|
+  /// Quit ...]" holds those inputs for that many frames, "NewGame" presses the title screen's New
+  /// Game button.
   /// </summary>
   public static void Play(TextReader script) {
     string line;

@@ -20,6 +20,8 @@ public class WorldGenTests {
     Transform parent = new GameObject("Planet").transform;
 
     WorldInfo a = gm.CreateWorld(parent, 5, -7, Type.Grassy);
+    // The seed is the same in every run of the program, not only within one.
+    Assert.Equal(1387615961, a.seed);
     World tiles = gen.output;
     WorldInfo b = gm.CreateWorld(parent, 5, -7, Type.Grassy);
     Assert.Equal(Describe(a), Describe(b));
