@@ -101,6 +101,12 @@ public class PlayTests {
     Assert.Equal(rest, brick.position);
     Assert.Contains("sound: Hitbox", output);
     Assert.DoesNotContain("sound: Coin", output);
+
+    // A goomba standing on a bumped block is knocked over.
+    Host.Play("5\n105 Right\n20\n", On(FirstWorld, "StandaloneManyGoombas=true"));
+    GameManagerWorld.Entity onTop = Host.Entities("goomba").Select(c => c.GetComponent<EntityRef>().e).Single(g => g.p.y == 10 && g.p.x > 500 && g.p.x < 506);
+    Host.Continue("10 Fire1\n");
+    Assert.True(onTop.dead && onTop.p.y > 10);
   }
 
   [Fact]
@@ -136,18 +142,29 @@ public class PlayTests {
   }
 
   [Fact]
-  public void GoombasWalkAndCloudsDrift() {
-    Host.Play("5\n", "--standalone", "StandaloneSeed=3");
+  public void GoombasMoveByTheirKindAndCloudsDrift() {
+    // A world of standard goombas and one that always jumps.
+    Host.Play(8, "5\n", "--standalone", "StandaloneSeed=3");
     var goombas = Host.Entities("goomba").Select(c => c.GetComponent<EntityRef>().e).ToList();
-    var before = goombas.Select(g => g.p).ToList();
-    Host.Continue("50\n");
-    Assert.All(goombas.Zip(before), g => Assert.NotEqual(g.Second.x, g.First.p.x));
+    var start = goombas.Select(g => g.p).ToList();
+    var highest = start.Select(p => p.y).ToArray();
+    for (int i = 0; i < 150; i++) {
+      Host.Continue("1\n");
+      for (int g = 0; g < goombas.Count; g++) highest[g] = Mathf.Max(highest[g], goombas[g].p.y);
+    }
+    for (int g = 0; g < goombas.Count; g++) {
+      Assert.NotEqual(start[g].x, goombas[g].p.x);
+      float rise = highest[g] - start[g].y;
+      if (goombas[g].type == GameManagerWorld.EntityType.GoombaAlwaysJump) Assert.True(rise > 1);
+      else Assert.True(rise < 0.5f);
+    }
+    Assert.Single(goombas, g => g.type == GameManagerWorld.EntityType.GoombaAlwaysJump);
 
     Host.Play("5\n", FirstWorld);
     Transform cloud = GameObject.Find("cloud").transform;
-    Vector3 start = cloud.position;
+    Vector3 before = cloud.position;
     Host.Continue("50\n");
-    Assert.NotEqual(start, cloud.position);
+    Assert.NotEqual(before, cloud.position);
   }
 
   [Fact]

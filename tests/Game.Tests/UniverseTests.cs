@@ -125,10 +125,13 @@ public class UniverseTests {
     Vector2I cell = LonePlanetCell(gmu);
     Vector2 centre = new Vector2(cell.x + 0.5f, cell.y + 0.5f) * gmu.m_cellSize;
 
-    // Out of every planet's range: the start world goes.
+    // Out of every planet's range: the start world's level goes, and out of the window its planet.
+    GameManagerUniverse.World first = gmu.Worlds[0];
     string output = MoveShip(gmu, centre + new Vector2(0, 1000), 0, "1\n");
-    Assert.Contains("Destroying world", output);
+    Assert.Contains("Destroying world " + first.m_position, output);
     Assert.Contains("World: ?-?", output);
+    Assert.Null(gmu.FindWorld(first.m_position));
+    Assert.True(first.m_gob == null);
 
     // Two cells above it the planet streams in, within range: its world is built.
     output = MoveShip(gmu, centre + new Vector2(0, 2 * gmu.m_cellSize), 0, "1\n");
