@@ -14,7 +14,6 @@ using Object = UnityEngine.Object;
 
 public static class Program {
   static readonly List<Text> texts = new List<Text>();
-  static int frame;
 
   public static void Main(string[] args) {
     Run(args, Console.In);
@@ -23,7 +22,6 @@ public static class Program {
   public static void Run(string[] args, TextReader script) {
     Build(args);
     Scene.Load();
-    frame = 0;
     Play(script);
   }
 
@@ -45,10 +43,7 @@ public static class Program {
           if (input == "Left" || input == "Right") Input.axes["Horizontal"] = input == "Left" ? -1 : 1;
           else Input.axes[input] = 1;
         }
-        for (int i = int.Parse(words[0]); i > 0 && !Application.hasQuit; i--) {
-          Scene.Frame();
-          frame++;
-        }
+        for (int i = int.Parse(words[0]); i > 0 && !Application.hasQuit; i--) Scene.Frame();
         Input.axes.Clear();
       }
       if (!Application.hasQuit) Print();
@@ -60,7 +55,7 @@ public static class Program {
   /// </summary>
   static void Print() {
     Camera camera = Camera.main;
-    Console.WriteLine("frame {0} camera {1} size {2:F2}", frame, camera.transform.position, camera.orthographicSize);
+    Console.WriteLine("frame {0} camera {1} size {2:F2}", Scene.frame, camera.transform.position, camera.orthographicSize);
     foreach (Text text in texts) {
       bool shown = text.gameObject.activeInHierarchy;
       for (Transform t = text.transform; t != null; t = t.parent) {

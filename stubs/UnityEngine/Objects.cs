@@ -262,7 +262,7 @@ namespace UnityEngine {
     internal static List<BoxCollider2D> colliders = new List<BoxCollider2D>();
     internal static List<Coroutine> coroutines = new List<Coroutine>();
     internal static List<GameObject> pendingDestroys = new List<GameObject>();
-    internal static int frame;
+    public static int frame { get; private set; }
     static bool loaded;
     static Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 

@@ -54,11 +54,11 @@ static class Host {
   }
 
   /// <summary>
-  /// The entity colliders (goombas, coins, mushrooms, the helper) with that name.
+  /// The entities with that name that have a collider: goombas, coins, mushrooms, the helper.
   /// </summary>
-  public static Collider2D[] Entities(string name) {
+  public static GameManagerWorld.Entity[] Entities(string name) {
     return Physics2D.OverlapBoxAll(Vector2.zero, new Vector2(10000, 10000), 0, LayerMask.GetMask("GoombaWorld"))
-      .Where(c => c.name == name + " (world)").ToArray();
+      .Where(c => c.name == name + " (world)").Select(c => c.GetComponent<EntityRef>().e).ToArray();
   }
 
   /// <summary>

@@ -104,7 +104,7 @@ public class PlayTests {
 
     // A goomba standing on a bumped block is knocked over.
     Host.Play("5\n105 Right\n20\n", On(FirstWorld, "StandaloneManyGoombas=true"));
-    GameManagerWorld.Entity onTop = Host.Entities("goomba").Select(c => c.GetComponent<EntityRef>().e).Single(g => g.p.y == 10 && g.p.x > 500 && g.p.x < 506);
+    GameManagerWorld.Entity onTop = Host.Entities("goomba").Single(g => g.p.y == 10 && g.p.x > 500 && g.p.x < 506);
     Host.Continue("10 Fire1\n");
     Assert.True(onTop.dead && onTop.p.y > 10);
   }
@@ -121,7 +121,7 @@ public class PlayTests {
   [Fact]
   public void AGoombaSquishedFromAboveDies() {
     Host.Play("100\n55 Right\n", On(FirstWorld, "StandaloneManyGoombas=true"));
-    var goombas = Host.Entities("goomba").Select(c => c.GetComponent<EntityRef>().e).ToList();
+    var goombas = Host.Entities("goomba").ToList();
     string output = Host.Continue("10 Right Fire1\n30 Right\n");
     GameManagerWorld.Entity squished = goombas.Single(g => g.dead);
     Assert.True(squished.go.GetChild(0).gameObject.activeSelf);
@@ -145,7 +145,7 @@ public class PlayTests {
   public void GoombasMoveByTheirKindAndCloudsDrift() {
     // A world of standard goombas and one that always jumps.
     Host.Play(8, "5\n", "--standalone", "StandaloneSeed=3");
-    var goombas = Host.Entities("goomba").Select(c => c.GetComponent<EntityRef>().e).ToList();
+    var goombas = Host.Entities("goomba").ToList();
     var start = goombas.Select(g => g.p).ToList();
     var highest = start.Select(p => p.y).ToArray();
     for (int i = 0; i < 150; i++) {

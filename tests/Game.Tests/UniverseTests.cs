@@ -10,12 +10,20 @@ public class UniverseTests {
   }
 
   /// <summary>
-  /// Starts on a seeded world (the helper already found), then taps Fire2 to board the ship.
+  /// Starts on a seeded world (the helper already found) with that many lives, then runs the script.
   /// </summary>
-  static string Board() {
+  static string StartOnASeededWorld(string script, int lives = 3) {
     PlayerPrefs.DeleteAll();
     PlayerPrefs.SetInt("FoundToad", 1);
-    return Host.Play(Start + "10 Fire2\n40\n");
+    PlayerPrefs.SetInt("NumLives", lives);
+    return Host.Play(Start + script);
+  }
+
+  /// <summary>
+  /// On a seeded world a Fire2 tap boards the ship.
+  /// </summary>
+  static string Board() {
+    return StartOnASeededWorld("10 Fire2\n40\n");
   }
 
   [Fact]
@@ -161,13 +169,6 @@ public class UniverseTests {
     output = MoveShip(gmu, (Vector2)planet.m_gob.transform.position + new Vector2(0, 140), 0, "1\n");
     Assert.Contains("World already visited, re-loading", output);
     Assert.Contains("WorldsVisited: 000001", output);
-  }
-
-  static string StartOnASeededWorld(string script, int lives = 3) {
-    PlayerPrefs.DeleteAll();
-    PlayerPrefs.SetInt("FoundToad", 1);
-    PlayerPrefs.SetInt("NumLives", lives);
-    return Host.Play(Start + script);
   }
 
   [Fact]
