@@ -262,9 +262,9 @@ public partial class GameManagerWorld : MonoBehaviour {
     this.paletteDirt = (Color)UtilityDump.ARGBToColor(palette[6]);
     this.paletteBrick = (Color)UtilityDump.ARGBToColor(palette[6]);
     if (world.seed == 0 || UnityEngine.Random.value > 0.8f) {
-      // Color takes 0-1 floats, so these components are far outside that range. This branch is
-      // always taken on the first world.
-      this.paletteGoomba = new Color(240, 170, 230);
+      // Pink, as 0-255 components scaled to Color's 0-1 range. This branch is always taken on the
+      // first world.
+      this.paletteGoomba = new Color(240 / 255f, 170 / 255f, 230 / 255f);
       paletteGoombaStrength = 0.5f;
     } else {
       this.paletteGoombaStrength = UnityEngine.Random.Range(0.15f, 0.75f);
@@ -283,8 +283,8 @@ public partial class GameManagerWorld : MonoBehaviour {
 
   /// <summary>
   /// Rebuilds a saved planet and copies the fresh values into the existing WorldInfo object, so any
-  /// code still holding that reference sees the rebuilt state. The fields are copied one by one; a
-  /// new field added to WorldInfo must also be added here.
+  /// code still holding that reference sees the rebuilt state, and kills count down on it. The
+  /// fields are copied one by one; a new field added to WorldInfo must also be added here.
   /// </summary>
   public void LoadWorld(Transform parent, WorldInfo info) {
     var temp = CreateWorld(parent, info.x, info.y, info.type);
@@ -305,6 +305,7 @@ public partial class GameManagerWorld : MonoBehaviour {
     info.goombaTypeRare = temp.goombaTypeRare;
     info.gravityModifier = temp.gravityModifier;
     info.cloudDensity = temp.cloudDensity;
+    worldInfo = info;
   }
 
   /// <summary>
@@ -1021,18 +1022,18 @@ public partial class GameManagerWorld : MonoBehaviour {
   }
 
   /// <summary>
-  /// The background prefab array is laid out in three blocks of eight (two pieces per set), then
-  /// set 5 at 24 onward. Example: set 2, index 3 gives 8 + 4 + 1 = 13. Anything out of range
-  /// returns 0.
+  /// The background prefab array is laid out in three blocks of eight (two pieces per set for sets
+  /// 0-3), then set 4 at 24 onward. Example: set 2, index 3 gives 8 + 4 + 1 = 13. Anything out of
+  /// range returns 0.
   /// </summary>
   int BackgroundIndex(int set, int index) {
-    if ((set >= 0 && set < 5) && (index >= 0 && index < 2))
+    if ((set >= 0 && set < 4) && (index >= 0 && index < 2))
       return (set * 2) + index;
-    if ((set >= 0 && set < 5) && (index >= 2 && index < 4))
+    if ((set >= 0 && set < 4) && (index >= 2 && index < 4))
       return 8 + (set * 2) + (index - 2);
-    if ((set >= 0 && set < 5) && (index >= 4 && index < 6))
+    if ((set >= 0 && set < 4) && (index >= 4 && index < 6))
       return 16 + (set * 2) + (index - 4);
-    if (set == 5)
+    if (set == 4)
       return 24 + index;
     return 0;
   }
@@ -2358,8 +2359,7 @@ public partial class GameManagerWorld : MonoBehaviour {
       float blend = 45;
       if (smooth) {
         Quaternion tq = absolute ? tr.rotation : tr.localRotation;
-        // The RotateTowards result is not used, so the rotation below is always set directly.
-        Quaternion.RotateTowards(tq, q, Time.fixedDeltaTime * blend);
+        q = Quaternion.RotateTowards(tq, q, Time.fixedDeltaTime * blend);
       }
       if (absolute) tr.rotation = q;
       else tr.localRotation = q;
