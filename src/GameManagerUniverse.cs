@@ -800,7 +800,7 @@ public class GameManagerUniverse : MonoBehaviour {
     Vector2 worldOffset = new Vector2(noiseOffsetX, noiseOffsetY) * m_cellSize / 10.0f;
     worldCenter += worldOffset;
 
-    GameObject newWorld = Instantiate(m_worldPrefab, worldCenter, Quaternion.identity) as GameObject;
+    GameObject newWorld = Instantiate(m_worldPrefab, worldCenter, Quaternion.identity);
     newWorld.name = string.Format("Planet{0}x{1}", x, y);
     newWorld.transform.parent = m_worldsParent.transform;
 
@@ -814,7 +814,7 @@ public class GameManagerUniverse : MonoBehaviour {
     // Type comes from sin(x*y), not from noise, so any cell on either axis (x*y = 0) gives 0.5 ->
     // index 3 (Flower). Other products give 0.0..1.0 -> index 1..4 (typeNoise of exactly 1.0 would
     // give 5, which is Max and past the colour array).
-    float typeNoise = (Mathf.Sin((float)(x * y))) * 0.5f + 0.5f;
+    float typeNoise = Mathf.Sin(x * y) * 0.5f + 0.5f;
     // Adding 1 skips World_1_1, so generated planets are never type 0; only TransitionToGame
     // assigns World_1_1 to the start world.
     int worldTypeIndex = (int)(typeNoise * 4.0f) + 1;

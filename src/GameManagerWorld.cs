@@ -255,12 +255,12 @@ public partial class GameManagerWorld : MonoBehaviour {
     for (int i = 0; i < 5; i++) {
       float lerp = UnityEngine.Random.Range(0.1f, 0.35f);
       if (world.seed == 0) lerp = 0;
-      paletteSky[i] = (Color)UtilityDump.ARGBToColor(palette[i]);
+      paletteSky[i] = UtilityDump.ARGBToColor(palette[i]);
       paletteSky[i] = Color.Lerp(paletteSky[i], randomColour, lerp);
     }
-    this.paletteCore = (Color)UtilityDump.ARGBToColor(palette[5]);
-    this.paletteDirt = (Color)UtilityDump.ARGBToColor(palette[6]);
-    this.paletteBrick = (Color)UtilityDump.ARGBToColor(palette[6]);
+    this.paletteCore = UtilityDump.ARGBToColor(palette[5]);
+    this.paletteDirt = UtilityDump.ARGBToColor(palette[6]);
+    this.paletteBrick = UtilityDump.ARGBToColor(palette[6]);
     if (world.seed == 0 || UnityEngine.Random.value > 0.8f) {
       // Pink, as 0-255 components scaled to Color's 0-1 range. This branch is always taken on the
       // first world.
@@ -770,7 +770,7 @@ public partial class GameManagerWorld : MonoBehaviour {
 
     if (StandaloneManyGoombas) worldInfo.goombaCount = UnityEngine.Random.Range(100, 250);
     // Scales the count to the planet size. Example: 30 goombas on a 256-wide planet become 15.
-    worldInfo.goombaCount = Mathf.FloorToInt((int)((float)worldInfo.goombaCount * (world.width / 512f)));
+    worldInfo.goombaCount = Mathf.FloorToInt(worldInfo.goombaCount * (world.width / 512f));
 
     playerSpawnPosition = world.spawn_pos;
     // WorldGen counts y from the top; game code counts y upward from the core.
@@ -891,7 +891,7 @@ public partial class GameManagerWorld : MonoBehaviour {
     // This z puts entities in front of the background pieces (-11) and the tiles (-11.25).
     float z = -11.5f;
 
-    if (e.go == null) e.go = Instantiate(prefab, new Vector3(0, 0, z), Quaternion.identity) as Transform;
+    if (e.go == null) e.go = Instantiate(prefab, new Vector3(0, 0, z), Quaternion.identity);
     e.go.parent = worldRoot;
     e.go.name = name;
 
@@ -920,7 +920,7 @@ public partial class GameManagerWorld : MonoBehaviour {
     if (collisionSize.x != 0) {
       if (e.worldCollider == null) {
         var prefabCollider = e == player ? entityCollider : goombaCollider;
-        e.worldCollider = Instantiate(prefabCollider, e.p, Quaternion.identity) as BoxCollider2D;
+        e.worldCollider = Instantiate(prefabCollider, e.p, Quaternion.identity);
         e.worldCollider.name = name + " (world)";
         e.worldCollider.transform.parent = worldCollidersRoot;
         e.worldCollider.GetComponent<EntityRef>().e = e;
@@ -969,9 +969,9 @@ public partial class GameManagerWorld : MonoBehaviour {
 
     float sizeModifier = (world.width / 512f);
     // Cloud count is 50-99, scaled by planet size and cloud density; a density of 0 spawns none.
-    var bgPriority = Mathf.FloorToInt((int)((float)UnityEngine.Random.Range(50, 100) * sizeModifier * worldInfo.cloudDensity));
+    var bgPriority = Mathf.FloorToInt(UnityEngine.Random.Range(50, 100) * sizeModifier * worldInfo.cloudDensity);
     for (int i = 0; i < bgPriority; i++) {
-      float minHeight = this.worldRadius + (float)world.height + 1;
+      float minHeight = this.worldRadius + world.height + 1;
       // Clouds sit between one tile above the highest terrain row and two units under the sky
       // edge. The Max keeps the range non-empty when the sky is shallow.
       float maxHeight2 = Mathf.Max(minHeight + 1, (this.skyRadius - 2));
@@ -1126,7 +1126,7 @@ public partial class GameManagerWorld : MonoBehaviour {
           }
 
           var t = PrefabFromTileType(type).transform;
-          var o = Instantiate(t, Vector3.zero, Quaternion.identity) as Transform;
+          var o = Instantiate(t, Vector3.zero, Quaternion.identity);
           o.GetComponent<Tile>().TransformToUniverse(worldRadius, rx, ry, da);
 
           Color c = Color.white;
@@ -1208,7 +1208,7 @@ public partial class GameManagerWorld : MonoBehaviour {
               }
             }
 
-            var cl = Instantiate(tileCollider, new Vector2(rx, ry), Quaternion.identity) as BoxCollider2D;
+            var cl = Instantiate(tileCollider, new Vector2(rx, ry), Quaternion.identity);
             cl.transform.parent = tilesCollidersRoot;
             cl.transform.localScale = new Vector3(cl.transform.localScale.x, height, cl.transform.localScale.z);
 
@@ -1221,7 +1221,7 @@ public partial class GameManagerWorld : MonoBehaviour {
             // WARNING: Super hackish seam duplicating -------
             if (rx == 0) {
               var cl2 = Instantiate(tileCollider, new Vector2(world.width, ry),
-                                    Quaternion.identity) as BoxCollider2D;
+                                    Quaternion.identity);
               cl2.transform.parent = tilesCollidersRoot;
               cl2.transform.localScale = new Vector3(cl.transform.localScale.x,
                                                      cl.transform.localScale.y, height);
@@ -1233,7 +1233,7 @@ public partial class GameManagerWorld : MonoBehaviour {
               ti.type = type;
             } else if (rx == world.width - 1) {
               var cl2 = Instantiate(tileCollider, new Vector2(-1, ry),
-                                    Quaternion.identity) as BoxCollider2D;
+                                    Quaternion.identity);
               cl2.transform.parent = tilesCollidersRoot;
               cl2.transform.localScale = new Vector3(cl.transform.localScale.x,
                                                      cl.transform.localScale.y, height);
@@ -1471,7 +1471,7 @@ public partial class GameManagerWorld : MonoBehaviour {
     position.y -= 0.1f;
     if (index >= 0 && index < BgPartPrefabs.Length) {
       Transform o = Instantiate(BgPartPrefabs[index], new Vector3(0f, 0f, -11f),
-                                                  Quaternion.identity) as Transform;
+                                                  Quaternion.identity);
       //Hackish UGH
       o.gameObject.isStatic = true;
       o.parent = bgRoot;
