@@ -116,7 +116,6 @@ public partial class GameManagerWorld : MonoBehaviour {
 
     Debug.Log("Creating World at " + planetIndexX + "," + planetIndexY + " with seed=" + realSeed);
     //Make it deterministic
-    var oldSeed = UnityEngine.Random.state;
     // Every later UnityEngine.Random call in generation, palette, sky and spawning draws from this
     // stream. Adding, removing or reordering a draw anywhere in that chain changes every planet
     // that comes after it.
@@ -1100,7 +1099,7 @@ public partial class GameManagerWorld : MonoBehaviour {
 
     // Only the first world has the helper.
     if (world.seed == 0) {
-      var e = SpawnToad(toadSpawnPosition);
+      SpawnToad(toadSpawnPosition);
     }
 
     for (int x = 0; x < world.width; x++) {
@@ -1924,8 +1923,6 @@ public partial class GameManagerWorld : MonoBehaviour {
         // Only the player resolves every hit; other entities take just the first.
         if (alreadyHandled && e != player) break;
 
-        bool blockedLeftOrRight = evblocked.x > 0;
-
         if (e.onGround) {
           if (e.move == 0) {
             nextPos.x = oldPos.x; // Safety for running/searching over bumps
@@ -1982,8 +1979,7 @@ public partial class GameManagerWorld : MonoBehaviour {
                 if (other.type == EntityType.CoinStatic) continue;
                 if (other.type == EntityType.CoinDynamic) continue;
                 if (other.type == EntityType.Cloud) continue;
-                Vector2 fvec = other.p;
-                Vector2 fdiff = fvec - tip;
+                Vector2 fdiff = other.p - tip;
                 if ((Mathf.Abs(fdiff.y) <= 0.3) && (Mathf.Abs(fdiff.x) <= 0.5)) {
                   TriggerImpulse(other, new Vector2(fdiff.x * 2, 0.3f));
                   if (other.type != EntityType.Mushroom) {
@@ -1994,22 +1990,21 @@ public partial class GameManagerWorld : MonoBehaviour {
               }
               if (spawnPing) {
                 float pr = UnityEngine.Random.value;
-                Vector2 stip = new Vector2(ti.x, ti.y + 1);
                 // A reward block gives a coin 75%, a mushroom 15%, and a goomba 10% of the time.
                 if (pr < 0.75) {
-                  var coin = SpawnDynamicCoin(stip);
+                  var coin = SpawnDynamicCoin(tip);
                   coin.manualTriggerJump = true;
                   KillEntity(coin, Reason.Pinged);
                   soundManager.Play(SoundManager.Sound.Coin);
                 } else if (pr < 0.9) {
-                  var ms = SpawnMushroom(stip);
+                  var ms = SpawnMushroom(tip);
                   ms.manualTriggerJump = true;
                   soundManager.Play(SoundManager.Sound.GoombaSquish);
                 } else {
                   EntityType goombaType;
                   if (UnityEngine.Random.value > 0.2) goombaType = worldInfo.goombaTypeNormal;
                   else goombaType = worldInfo.goombaTypeRare;
-                  var goomba = SpawnGoomba(stip, goombaType);
+                  var goomba = SpawnGoomba(tip, goombaType);
                   goomba.manualTriggerJump = true;
                   soundManager.Play(SoundManager.Sound.Jump);
                 }
@@ -2322,13 +2317,12 @@ public partial class GameManagerWorld : MonoBehaviour {
   /// </summary>
   void TransformToUniverse() {
     float height = -0.5f;
-    float h2 = 0;
     if (mode == Mode.Playing || mode == Mode.Dying) {
-      TransformWorldToUniverse(player.p + new Vector2(0, height + h2), player.go.transform, true);
+      TransformWorldToUniverse(player.p + new Vector2(0, height), player.go.transform, true);
     }
 
     foreach (var goomba in goombas) {
-      TransformWorldToUniverse(goomba.p + new Vector2(0, height + h2), goomba.go.transform, true);
+      TransformWorldToUniverse(goomba.p + new Vector2(0, height), goomba.go.transform, true);
     }
 
     if (mode == Mode.Playing || mode == Mode.Dying || (StandaloneMode && !StandalonePlay)) {
@@ -2349,8 +2343,6 @@ public partial class GameManagerWorld : MonoBehaviour {
 
     Vector3 op = new Vector3(new_p.x, new_p.y, tr.localPosition.z);
 
-    float da = 2 * Mathf.PI * p.x / world.width;
-    float height = worldRadius + p.y;
     if (absolute) tr.position = worldRoot.position + op;
     else tr.localPosition = op;
 

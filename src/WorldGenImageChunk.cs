@@ -122,13 +122,11 @@ public class WorldGenImageChunk : WorldGenChunk
                 // Unflipped output reads the template right to left, so flip == true keeps the
                 // drawn orientation; each branch is taken about half the time.
                 int i_i = flip ? i : CHUNK_WIDTH - i - 1;
-                int i_j = j;
                 int x0 = cell_x + i_i;
                 // Textures are sampled with row 0 at the bottom, so the row is inverted to read
                 // the template top-down: with th = 32, cell_y = 16 and j = 0, y0 = 32 - 17 = 15.
-                int y0 = (th - (cell_y + i_j + 1));
-                Color c = Color.black;
-				c = t.GetPixel(x0, y0);
+                int y0 = (th - (cell_y + j + 1));
+                Color c = t.GetPixel(x0, y0);
 
 				// find the color in the LUT that best fits
 				int best_idx = 0;
