@@ -701,16 +701,15 @@ public partial class GameManagerWorld : MonoBehaviour {
   void GenerateBasicWorld(int seed, int areaType) {
     worldGen.tile_width = 512;
     if (seed != 0) {
-      // The names are swapped in use: dimensionMultipliers holds the roll probabilities (summing
-      // to 1.0) and dimensionProbabilities holds the width factors. Example: a roll of 0.4 misses
+      // A roll picks one width factor; the probabilities sum to 1.0. Example: a roll of 0.4 misses
       // 0.15 (leaving 0.25) and hits 0.3, so the width is 512 × 0.5 = 256.
-      var dimensionProbabilities = new float[4] { 0.25f, 0.50f, 1.25f, 1f };
-      var dimensionMultipliers = new float[4] { 0.15f, 0.3f, 0.15f, 0.4f };
+      var dimensionMultipliers = new float[4] { 0.25f, 0.50f, 1.25f, 1f };
+      var dimensionProbabilities = new float[4] { 0.15f, 0.3f, 0.15f, 0.4f };
       float dimProb = UnityEngine.Random.value;
       for (int i = 0; i < 4; i++) {
-        float p = dimensionMultipliers[i];
+        float p = dimensionProbabilities[i];
         if (dimProb <= p) {
-          worldGen.tile_width = Mathf.FloorToInt(512 * dimensionProbabilities[i]);
+          worldGen.tile_width = Mathf.FloorToInt(512 * dimensionMultipliers[i]);
           break;
         } else dimProb -= p;
       }
@@ -968,8 +967,8 @@ public partial class GameManagerWorld : MonoBehaviour {
 
     float sizeModifier = (world.width / 512f);
     // Cloud count is 50-99, scaled by planet size and cloud density; a density of 0 spawns none.
-    var bgPriority = Mathf.FloorToInt(UnityEngine.Random.Range(50, 100) * sizeModifier * worldInfo.cloudDensity);
-    for (int i = 0; i < bgPriority; i++) {
+    var cloudCount = Mathf.FloorToInt(UnityEngine.Random.Range(50, 100) * sizeModifier * worldInfo.cloudDensity);
+    for (int i = 0; i < cloudCount; i++) {
       float minHeight = this.worldRadius + world.height + 1;
       // Clouds sit between one tile above the highest terrain row and two units under the sky
       // edge. The Max keeps the range non-empty when the sky is shallow.
@@ -1491,8 +1490,8 @@ public partial class GameManagerWorld : MonoBehaviour {
   /// </summary>
   void SpawnEntities() {
     int gCount = 0;
-    foreach (var kk in world.goombas) {
-      var spawn = kk;
+    foreach (var spot in world.goombas) {
+      var spawn = spot;
       EntityType goombaType;
       if (UnityEngine.Random.value > 0.15f) goombaType = worldInfo.goombaTypeNormal;
       else goombaType = worldInfo.goombaTypeRare;
