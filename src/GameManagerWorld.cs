@@ -2385,6 +2385,6 @@ public partial class GameManagerWorld : MonoBehaviour {
   }
 
   public int HashCoord(int x, int y) {
-    return new q<int, int>(x, y).GetHashCode();
+    return new Pair<int, int>(x, y).GetHashCode();
   }
 }

@@ -26,7 +26,7 @@ public struct Vector2I {
   /// The same in every run: it names the planet of this cell.
   /// </summary>
   public override int GetHashCode() {
-    return new q<int, int>(x, y).GetHashCode();
+    return new Pair<int, int>(x, y).GetHashCode();
   }
 
   public override string ToString() {

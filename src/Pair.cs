@@ -4,11 +4,11 @@ using System.Collections.Generic;
 /// A pair whose hash is the same in every run and spreads nearby pairs over all 32 bits, so it
 /// can seed a planet.
 /// </summary>
-public struct q<A, B> {
+public struct Pair<A, B> {
   public A a;
   public B b;
 
-  public q(A a, B b) {
+  public Pair(A a, B b) {
     this.a = a;
     this.b = b;
   }
