@@ -273,11 +273,11 @@ public partial class GameManagerWorld : MonoBehaviour {
     this.paletteBadMarioShift = UnityEngine.Random.Range(0.2f, 0.8f);
 
     //Special world palette lerping
-    float win = UnityEngine.Random.Range(0.1f, 0.35f);
-    if (world.seed == 0) win = 0;
-    paletteCore = Color.Lerp(paletteCore, UnityEngine.Random.ColorHSV(), win);
+    float paletteLerp = UnityEngine.Random.Range(0.1f, 0.35f);
+    if (world.seed == 0) paletteLerp = 0;
+    paletteCore = Color.Lerp(paletteCore, UnityEngine.Random.ColorHSV(), paletteLerp);
     paletteDirt = paletteCore;
-    paletteBrick = Color.Lerp(paletteBrick, UnityEngine.Random.ColorHSV(), win);
+    paletteBrick = Color.Lerp(paletteBrick, UnityEngine.Random.ColorHSV(), paletteLerp);
   }
 
   /// <summary>
